@@ -9,11 +9,13 @@ public class RaceScene
     public const int RoadLayer = 8;
     public const int CarLayer = 9;
 
+    public readonly RaceManager Manager;
     public readonly GameObject Road;
     public readonly DynamicBonePlaneCollider RoadPlane;
     public readonly PointComparer Viewers;
     public readonly AutoScrollCarController[] Cars = new AutoScrollCarController[2];
     public readonly Transform[] Models = new Transform[2];
+    public readonly Transform[][] Wheels = new Transform[2][];
     public readonly ParticleSystem[] GroundParticles = new ParticleSystem[2];
     public readonly TrailRenderer[] GroundTrails = new TrailRenderer[2];
     public readonly ParticleSystem[] GroundHits = new ParticleSystem[2];
@@ -27,7 +29,7 @@ public class RaceScene
     public RaceScene()
     {
         EngineLoop.NewScene();
-        RaceManager raceManager = new GameObject("Race Manager").AddComponent<RaceManager>();
+        Manager = new GameObject("Race Manager").AddComponent<RaceManager>();
         new GameObject("Sound Manager").AddComponent<SoundManager>();
         Viewers = new GameObject("Viewers").AddComponent<PointComparer>();
         Viewers.Score = 0.5f;
@@ -60,7 +62,7 @@ public class RaceScene
         }
         Viewers.bluePointCounter = Streams[0];
         Viewers.redPointCounter = Streams[1];
-        EngineLoop.Set(raceManager, "cars", Cars);
+        EngineLoop.Set(Manager, "cars", Cars);
     }
 
     private void BuildCar(int index, GameObject spark, AudioClip engine, AudioClip[] hits)
@@ -73,7 +75,7 @@ public class RaceScene
         Cars[index] = controller;
 
         Models[index] = Child("Model", car.transform, Vector3.zero).transform;
-        Transform[] wheels = new Transform[4];
+        Transform[] wheels = Wheels[index] = new Transform[4];
         for (int w = 0; w < 4; w++)
         {
             // The first two are the front, steering wheels.
