@@ -102,14 +102,21 @@ public class RuleTests
         Assert.True(scene.GroundParticles[1].emission.enabled && scene.GroundTrails[1].emitting);
     }
 
+    /// <summary>The race once settled, with car 0's camera following a mark instead of the other car.</summary>
+    private static Transform SettledCameraFollowingAMark(out RaceScene scene)
+    {
+        scene = Load();
+        Run(200);
+        Transform mark = new GameObject("Mark").transform;
+        scene.Operators[0].pointToFollow = mark;
+        return mark;
+    }
+
     [Fact]
     public void CameraSeesOnlyAheadAndItsShakeEnds()
     {
-        RaceScene scene = Load();
-        Run(200);
+        Transform mark = SettledCameraFollowingAMark(out RaceScene scene);
         CarCameraController camera = scene.Operators[0];
-        Transform mark = new GameObject("Mark").transform;
-        camera.pointToFollow = mark;
         mark.position = camera.transform.position + camera.transform.forward * 5f;
         Assert.True(camera.TargetSeen);
         mark.position = camera.transform.position - camera.transform.forward * 5f;
@@ -128,11 +135,8 @@ public class RuleTests
     [Fact]
     public void StreamIsCappedPerPenaltyAndFallsWhileUnseen()
     {
-        RaceScene scene = Load();
-        Run(200);
+        Transform mark = SettledCameraFollowingAMark(out RaceScene scene);
         CarCameraController camera = scene.Operators[0];
-        Transform mark = new GameObject("Mark").transform;
-        camera.pointToFollow = mark;
         mark.position = camera.transform.position + camera.transform.forward * 8f;
         Run(2);
         Assert.Equal(0.8f, scene.Streams[0].streamQuality);
