@@ -21,7 +21,12 @@ while ((line = Console.ReadLine()) != null)
     string[] keys = words.Skip(1).Select(key => key.Length == 1 ? key.ToLowerInvariant() : key).ToArray();
     string unknown = keys.FirstOrDefault(key => !(key.Length == 1 && char.IsAsciiLetterOrDigit(key[0])) && !arrows.Contains(key));
 
-    if (int.TryParse(words[0], out int frames) && frames >= 0 && unknown == null)
+    bool isFrames = int.TryParse(words[0], out int frames) && frames >= 0;
+    if (isFrames && unknown != null)
+    {
+        Console.WriteLine($"no key '{unknown}': keys are letters, digits and {string.Join(", ", arrows)}");
+    }
+    else if (isFrames)
     {
         HeldInput.Keys.UnionWith(keys);
         for (int i = 0; i < frames; i++)
@@ -30,10 +35,6 @@ while ((line = Console.ReadLine()) != null)
         }
         HeldInput.Keys.Clear();
         PrintState();
-    }
-    else if (int.TryParse(words[0], out _))
-    {
-        Console.WriteLine($"no key '{unknown}': keys are letters, digits and {string.Join(", ", arrows)}");
     }
     else if (words[0] == "bump" && words.Length == 2 && (words[1] == "0" || words[1] == "1"))
     {
