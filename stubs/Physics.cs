@@ -65,7 +65,6 @@ namespace UnityEngine
         internal Vector3 acceleration;
 
         public Vector3 linearVelocity { get; set; }
-        public bool useGravity { get; set; } = true;
 
         /// <summary>Adds an acceleration for the coming physics step.</summary>
         public void AddForce(Vector3 force, ForceMode mode) => acceleration += force;
@@ -208,7 +207,7 @@ namespace UnityEngine
             List<BoxCollider> statics = EngineLoop.components.OfType<BoxCollider>().Where(box => box.GetComponent<Rigidbody>() == null).ToList();
             foreach (Rigidbody body in bodies)
             {
-                body.linearVelocity += ((body.useGravity ? gravity : Vector3.zero) + body.acceleration) * deltaTime;
+                body.linearVelocity += (gravity + body.acceleration) * deltaTime;
                 body.acceleration = Vector3.zero;
                 body.transform.position += body.linearVelocity * deltaTime;
                 foreach (BoxCollider wall in statics)
