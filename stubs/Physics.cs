@@ -203,16 +203,17 @@ namespace UnityEngine
         /// </summary>
         internal static void Simulate(float deltaTime)
         {
-            List<Rigidbody> bodies = EngineLoop.components.OfType<Rigidbody>().Where(body => body.GetComponent<BoxCollider>() != null).ToList();
+            List<(Rigidbody body, BoxCollider box)> bodies = EngineLoop.components.OfType<Rigidbody>()
+                .Select(body => (body, box: body.GetComponent<BoxCollider>())).Where(pair => pair.box != null).ToList();
             List<BoxCollider> statics = EngineLoop.components.OfType<BoxCollider>().Where(box => box.GetComponent<Rigidbody>() == null).ToList();
-            foreach (Rigidbody body in bodies)
+            foreach ((Rigidbody body, BoxCollider box) in bodies)
             {
                 body.linearVelocity += (gravity + body.acceleration) * deltaTime;
                 body.acceleration = Vector3.zero;
                 body.transform.position += body.linearVelocity * deltaTime;
                 foreach (BoxCollider wall in statics)
                 {
-                    float depth = Penetration(body.GetComponent<BoxCollider>(), wall, out Vector3 axis, out _);
+                    float depth = Penetration(box, wall, out Vector3 axis, out _);
                     if (depth > 0f) PushOut(body, axis, depth);
                 }
             }
@@ -220,9 +221,9 @@ namespace UnityEngine
             {
                 for (int j = i + 1; j < bodies.Count; j++)
                 {
-                    Rigidbody a = bodies[i];
-                    Rigidbody b = bodies[j];
-                    float depth = Penetration(a.GetComponent<BoxCollider>(), b.GetComponent<BoxCollider>(), out Vector3 axis, out Vector3 contact);
+                    Rigidbody a = bodies[i].body;
+                    Rigidbody b = bodies[j].body;
+                    float depth = Penetration(bodies[i].box, bodies[j].box, out Vector3 axis, out Vector3 contact);
                     if (depth <= -0.01f)
                     {
                         touching.Remove((a, b));
