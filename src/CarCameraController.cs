@@ -61,8 +61,9 @@ public class CarCameraController : MonoBehaviour
         // -------- Disruption Estimation (Car Velocity) --------
         float carSpeed = (transform.position - lastCarPos).magnitude / Mathf.Max(Time.deltaTime, 0.0001f);
         lastCarPos = transform.position;
-        // With movementDisruption 1.2, any speed of 0.83 units/s or more gives full disruption.
-        float disruption = Mathf.Clamp01(carSpeed * movementDisruption);
+        // With movementDisruption 1.2, a speed of 0.83 units/s gives half disruption. It nears 1 but
+        // never reaches it, so a moving operator still turns, only slower.
+        float disruption = carSpeed * movementDisruption / (1f + carSpeed * movementDisruption);
 
         // -------- Rotation: HUMAN IMPERFECT YAW --------
         Vector3 toTarget = (pointToFollow.position - transform.position);
@@ -134,9 +135,10 @@ public class CarCameraController : MonoBehaviour
         else
         {
             // Reset to exactly 0 so IsShaking reports false and the camera returns to its base
-            // position.
+            // position and rotation, dropping a bump's tilt.
             shakeTime = 0f;
             cam.transform.localPosition = cameraBaseLocalPos;
+            cam.transform.localRotation = cameraBaseLocalRot;
         }
     }
 
@@ -158,8 +160,8 @@ public class CarCameraController : MonoBehaviour
         // Applied relative to the base rotation, so repeated bumps replace the previous one
         // instead of adding to it.
         cam.transform.localRotation = cameraBaseLocalRot * shakeRot;
-        // Adds 0.7, capped at 1.
-        shakeTime = Mathf.Clamp01(shakeTime + 0.7f);
+        // Adds 0.7, capped at 1, but never cuts a longer shake short.
+        shakeTime = Mathf.Max(shakeTime, Mathf.Clamp01(shakeTime + 0.7f));
     }
 
     [ContextMenu("Shake")]

@@ -112,15 +112,20 @@ public class JobTests
         RaceScene scene = Load();
         Run(50);
         float yaw = scene.Operators[0].transform.eulerAngles.y;
+        // The car sliding sideways slows the turn but does not stop it.
+        Run(25, "a");
+        Assert.True(scene.Operators[0].transform.eulerAngles.y > yaw + 8f);
         Run(100);
 
-        Assert.True(scene.Operators[0].transform.eulerAngles.y > yaw);
         Assert.Equal(90f, scene.Operators[0].transform.eulerAngles.y, 1);
         Assert.True(scene.Operators[0].TargetSeen);
         Assert.True(scene.Operators[0].cam.fieldOfView < 80f);
         Assert.False(scene.Operators[0].IsShaking);
         scene.Operators[0].BumpCamera();
         Assert.True(scene.Operators[0].IsShaking);
+        // The bump's tilt ends with its shake.
+        Run(30);
+        Assert.True(scene.Operators[0].cam.transform.localRotation * Vector3.forward == Vector3.forward);
     }
 
     [Fact]
