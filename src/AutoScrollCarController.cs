@@ -540,10 +540,9 @@ public class AutoScrollCarController : MonoBehaviour
         currentAlignmentRotation = Quaternion.Slerp(currentAlignmentRotation, alignment, alignmentSmoothSpeed * Time.fixedDeltaTime);
 
         Quaternion yawRotation = Quaternion.Euler(0, currentYawAngle, 0);
-        Vector3 currentForwardAxis = currentAlignmentRotation * Vector3.forward;
-        // Bank is applied about the aligned forward axis after yaw, so the model tilts around its
-        // travel direction.
-        Quaternion bankRotation = Quaternion.AngleAxis(currentBankAngle, currentForwardAxis);
+        // Bank is applied about the model's own forward axis, inside the alignment and yaw, so the
+        // model tilts around the direction it points.
+        Quaternion bankRotation = Quaternion.AngleAxis(currentBankAngle, Vector3.forward);
         
         carModelTransform.rotation = currentAlignmentRotation * yawRotation * bankRotation;
     }
