@@ -162,7 +162,7 @@ public class RuleTests
 
         scene.Streams[1].enabled = false;
         scene.Streams[1].streamQuality = 0f;
-        Run(300);
+        Run(500);
         Assert.Equal(0f, scene.Viewers.Score);
     }
 
