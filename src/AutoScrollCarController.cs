@@ -95,7 +95,7 @@ public class AutoScrollCarController : MonoBehaviour
     // Private state variables
     private AudioSource engineAudioSource;
     private float scoreDelta;
-    private float lastHitSoundTime = 0f;
+    private float hitSoundCooldownTimer = 0f;
     private Vector2 currentInput = Vector2.zero;
     private Vector3 lateralVelocity = Vector3.zero;
     private Vector3 startPosition;
@@ -326,9 +326,9 @@ public class AutoScrollCarController : MonoBehaviour
 
             // Only the initiator plays the sound and spawns the particle, so one hit produces one
             // effect. The cooldown counts down in Update.
-            if (myScore > theirScore && lastHitSoundTime <= 0 && hitSounds != null && hitSounds.Length > 0)
+            if (myScore > theirScore && hitSoundCooldownTimer <= 0 && hitSounds != null && hitSounds.Length > 0)
             {
-                lastHitSoundTime = hitSoundCooldown;
+                hitSoundCooldownTimer = hitSoundCooldown;
                 SoundManager.Instance.PlaySound(hitSounds, transform, false, 0.4f, 1f);
                 if (collisionParticlePrefab != null)
                 {
@@ -346,7 +346,7 @@ public class AutoScrollCarController : MonoBehaviour
             // Relaxes the squash set in OnLanding back to unit scale each frame.
             carModelTransform.localScale = Vector3.Lerp(carModelTransform.localScale, Vector3.one, squashSmoothSpeed * Time.deltaTime);
         }
-        lastHitSoundTime -= Time.deltaTime;
+        hitSoundCooldownTimer -= Time.deltaTime;
     }
 
     private void CheckGrounding()
@@ -524,9 +524,9 @@ public class AutoScrollCarController : MonoBehaviour
         {
             // With both ends grounded, the model points from the back contact to the front
             // contact, so it pitches to match slopes.
-            Vector3 springDir = (frontHitPoint - backHitPoint).normalized;
+            Vector3 backToFront = (frontHitPoint - backHitPoint).normalized;
             Vector3 up = (frontNormal + backNormal).normalized;
-            alignment = Quaternion.LookRotation(springDir, up);
+            alignment = Quaternion.LookRotation(backToFront, up);
         }
         else if (isGrounded)
         {
