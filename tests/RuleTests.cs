@@ -1,9 +1,9 @@
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
-using static JobTests;
+using static RaceTests;
 
-/// <summary>The rules, branches and error paths that the jobs rest on.</summary>
+/// <summary>The rules, branches and error paths that the race rests on.</summary>
 public class RuleTests
 {
     [Fact]

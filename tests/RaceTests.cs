@@ -9,8 +9,8 @@ using Xunit;
 // The engine and its scene are one per process, as in Unity.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-/// <summary>One test a job, through the race scene and the engine loop as the example joins them.</summary>
-public class JobTests
+/// <summary>One test per feature, through the race scene and the engine loop as the example joins them.</summary>
+public class RaceTests
 {
     internal static RaceScene Load(Action<RaceScene> setUp = null)
     {
